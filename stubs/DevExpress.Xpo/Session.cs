@@ -26,7 +26,7 @@ namespace DevExpress.Xpo
 		{
 			string xpo = typeof(Session).Assembly.GetName().Name;
 			var types = AppDomain.CurrentDomain.GetAssemblies()
-				.Where(a => a.GetReferencedAssemblies().Any(n => n.Name == xpo))
+				.Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(n => n.Name == xpo))
 				.SelectMany(TypesOf)
 				.Where(t => t.IsClass && !t.IsAbstract && t.IsSubclassOf(typeof(XPCustomObject)));
 			using (var connection = dataLayer.Open())
