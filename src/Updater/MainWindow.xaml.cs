@@ -86,7 +86,7 @@ namespace Updater
 				{
 					process.Kill();
 					process.WaitForExit();
-					Console.WriteLine($"Terminated process: {process.ProcessName} (ID: {process.Id})");
+					Console.WriteLine($"Terminated process: 7z (ID: {process.Id})");
 				}
 
 				// Stop the GaragumNetwork service
@@ -287,6 +287,7 @@ namespace Updater
 			update_request = "http://" + Host_IP + ":" + port + "/get_update";
 			GetCurrentVersion();
 			Utils.WriteLog(current_version);
+			int.TryParse(current_version.Trim(), out int installed_version);
 
 			try
 			{
@@ -323,7 +324,7 @@ namespace Updater
 								if (keyValues["answer"].ToString() != "ok_ok")
 								{
 									MessageBox.Show(keyValues["answer"].ToString());
-									return new GetUpdateModel();
+									return new GetUpdateModel { app = new AppContent { version = installed_version, files = new List<File>() } };
 								}
 								var obj = JsonConvert.DeserializeObject<GetUpdateModel>(responseContent);
 								List<string> files = new List<string> { };
@@ -453,6 +454,7 @@ namespace Updater
 				{
 					Utils.WriteLog(Ex.Message);
 					MessageBox.Show(Ex.Message);
+					return new GetUpdateModel { app = new AppContent { version = installed_version, files = new List<File>() } };
 				}
 			}
 			catch (Exception)
@@ -536,6 +538,7 @@ namespace Updater
 							catch (Exception Ex)
 							{
 								Debug.Print(Ex.Message);
+								throw;
 							}
 
 							MergeFiles(download_file.local_file_url, curFile.local_file_url + ".temp.gld", true);
@@ -607,6 +610,7 @@ namespace Updater
 							catch (Exception Ex)
 							{
 								Utils.WriteLog(Ex.Message);
+								throw;
 							}
 							curFile.status = "downloaded";
 							Utils.WriteLog(" " + curFile.local_file_url + " downloaded successfully!");
@@ -646,9 +650,12 @@ namespace Updater
 
 				try
 				{
-					TextWriter writer = new StreamWriter(version_config);
-					writer.WriteLine(version);
-					writer.Close();
+					if (imageUrls.All(file => file.status == "downloaded"))
+					{
+						TextWriter writer = new StreamWriter(version_config);
+						writer.WriteLine(version);
+						writer.Close();
+					}
 				}
 				catch (Exception e)
 				{
@@ -745,7 +752,7 @@ namespace Updater
 					Stopwatch T_Stopwatch = new Stopwatch();
 					long T_BytesReceived = 0;
 
-					using (var writeStream = new FileStream(connFile, FileMode.Append, FileAccess.Write))
+					using (var writeStream = new FileStream(connFile, FileMode.Create, FileAccess.Write))
 					using (var httpStream = await connResponse.Content.ReadAsStreamAsync())
 					{
 						int bytesRead;
@@ -768,8 +775,9 @@ namespace Updater
 			}
 			catch (Exception ex)
 			{
-				// Log the exception or perform any necessary error handling
+				// Log the exception and let the caller skip this file
 				Utils.WriteLog(ex.Message);
+				throw;
 			}
 
 
@@ -824,7 +832,7 @@ namespace Updater
 		}
 		private static void MergeFiles(string local_file, string temp_file, bool deleteSource = true)
 		{
-			FileStream outFile = new FileStream(local_file, FileMode.OpenOrCreate, FileAccess.Write);
+			FileStream outFile = new FileStream(local_file, FileMode.Create, FileAccess.Write);
 			var writer = new BinaryWriter(outFile);
 			if (!System.IO.File.Exists(temp_file))
 			{
