@@ -55,7 +55,7 @@ namespace Updater
 			private set;
 		}
 
-		private static List<FileInfo> imageUrls;
+		private static List<FileInfo> downloadFiles;
 
 		IProgress<int> progressReporter;
 		private static HttpClient _httpClient;
@@ -75,7 +75,7 @@ namespace Updater
 		}
 
 		string update_request;
-		UnitOfWork __uow;
+		UnitOfWork _uow;
 		public static void TerminateProcessesAndDisableService()
 		{
 			try
@@ -113,9 +113,9 @@ namespace Updater
 			kill_garagum();
 			Connect();
 			TerminateProcessesAndDisableService();
-			imageUrls = new List<FileInfo>();
+			downloadFiles = new List<FileInfo>();
 			_httpClient = new HttpClient();
-			__uow = new UnitOfWork();
+			_uow = new UnitOfWork();
 			progressBar = progressbar;
 			string ip_conf_path = "local_ip.conf";
 			if (System.IO.File.Exists(ip_conf_path))
@@ -283,7 +283,7 @@ namespace Updater
 			string token = randomstring + Utils.sha256_hash(randomstring + "TOKEN_SALT");
 
 			update_info = new GetUpdateModel();
-			GetUpdateModel GetUpdateModel = new GetUpdateModel { app = new AppContent() };
+			GetUpdateModel updateModel = new GetUpdateModel { app = new AppContent() };
 			update_request = "http://" + Host_IP + ":" + port + "/get_update";
 			GetCurrentVersion();
 			Utils.WriteLog(current_version);
@@ -316,9 +316,9 @@ namespace Updater
 					{
 						using (var stream = response.GetResponseStream())
 						{
-							using (var sr99 = new StreamReader(stream))
+							using (var sr = new StreamReader(stream))
 							{
-								var responseContent = sr99.ReadToEnd();
+								var responseContent = sr.ReadToEnd();
 								Debug.Print(responseContent);
 								var keyValues = JObject.Parse(responseContent);
 								if (keyValues["answer"].ToString() != "ok_ok")
@@ -331,7 +331,7 @@ namespace Updater
 								List<File> files_to_download = new List<File> { };
 
 
-								XPCollection<tbl_br_launcher_file> local_files = new XPCollection<tbl_br_launcher_file>(__uow);
+								XPCollection<tbl_br_launcher_file> local_files = new XPCollection<tbl_br_launcher_file>(_uow);
 								try
 								{
 									var itemsToRemove = local_files
@@ -342,14 +342,14 @@ namespace Updater
 
 									foreach (var item in itemsToRemove)
 									{
-										var child_files = new XPCollection<tbl_br_child_files_launcher>(__uow, CriteriaOperator.Parse("parent_file_guid=?", item.file_guid));
+										var child_files = new XPCollection<tbl_br_child_files_launcher>(_uow, CriteriaOperator.Parse("parent_file_guid=?", item.file_guid));
 										List<tbl_br_child_files_launcher> copy_child_files = child_files.ToList();
 										foreach (var file in copy_child_files)
 										{
 											try
 											{
 												System.IO.File.Delete(file.file_path);
-												__uow.Delete(file);
+												_uow.Delete(file);
 
 											}
 											catch (Exception Ex)
@@ -376,7 +376,7 @@ namespace Updater
 										string LocalDestinationFilename = System.IO.Path.Combine(base_folder, concat_len(item.name, 7));
 										System.IO.FileInfo fileInfo_local = new System.IO.FileInfo(LocalDestinationFilename);
 										fileInfo_local.Directory.Create();
-										tbl_br_launcher_file file = new tbl_br_launcher_file(__uow)
+										tbl_br_launcher_file file = new tbl_br_launcher_file(_uow)
 										{
 											file_name = Path.GetFileName(item.name),
 											file_m_stamp = item.modified,
@@ -397,34 +397,34 @@ namespace Updater
 									{
 										if (file.file_status == "not_downloaded")
 										{
-											File __file = new File();
-											__file.guid = file.file_guid.ToString();
-											__file.modified = file.file_m_stamp;
-											__file.name = file.file_url_path;
-											__file.size = file.file_size;
-											__file.url_path = file.file_name;
+											File file_to_download = new File();
+											file_to_download.guid = file.file_guid.ToString();
+											file_to_download.modified = file.file_m_stamp;
+											file_to_download.name = file.file_url_path;
+											file_to_download.size = file.file_size;
+											file_to_download.url_path = file.file_name;
 
-											files_to_download.Add(__file);
+											files_to_download.Add(file_to_download);
 										}
 									}
 
-									__uow.CommitChanges();
+									_uow.CommitChanges();
 								}
 								catch (Exception Ex)
 								{
 									Utils.WriteLog(Ex.Message);
 								}
 
-								__uow.CommitChanges();
-								__uow.Dispose();
+								_uow.CommitChanges();
+								_uow.Dispose();
 
 
-								GetUpdateModel.app.version = obj.app.version;
-								GetUpdateModel.app.files = files_to_download;
+								updateModel.app.version = obj.app.version;
+								updateModel.app.files = files_to_download;
 
 
 
-								return GetUpdateModel;
+								return updateModel;
 
 							}
 						}
@@ -469,10 +469,10 @@ namespace Updater
 				Process.Start(startInfo);
 				Application.Current.Shutdown();
 			}
-			GetUpdateModel.app = new AppContent();
-			GetUpdateModel.app.version = 0;
-			GetUpdateModel.app.files = new List<File>();
-			return GetUpdateModel;
+			updateModel.app = new AppContent();
+			updateModel.app.version = 0;
+			updateModel.app.files = new List<File>();
+			return updateModel;
 
 
 
@@ -489,8 +489,8 @@ namespace Updater
 			var semaphore = new SemaphoreSlim(simultaneousDownloads);
 			var downloadTasks = new List<Task>();
 
-			imageUrls = new List<FileInfo>();
-			imageUrls = formatList(files_to_download, imageUrls);
+			downloadFiles = new List<FileInfo>();
+			downloadFiles = formatList(files_to_download, downloadFiles);
 			
 			_reportProgressBytes = new Progress<long>(value =>
 			{
@@ -511,7 +511,7 @@ namespace Updater
 			});
 
 			int downloaded_count = 0;
-			foreach (FileInfo download_file in imageUrls)
+			foreach (FileInfo download_file in downloadFiles)
 			{
 				try
 				{
@@ -529,7 +529,7 @@ namespace Updater
 							try
 							{
 								// Call the download method for this file
-								await DownloadMethod2(curFile.file_url, curFile.local_file_url, curFile.file_size, _ctLinked.Token);
+								await DownloadFile(curFile.file_url, curFile.local_file_url, curFile.file_size, _ctLinked.Token);
 							}
 							catch (OperationCanceledException)
 							{
@@ -650,7 +650,7 @@ namespace Updater
 
 				try
 				{
-					if (imageUrls.All(file => file.status == "downloaded"))
+					if (downloadFiles.All(file => file.status == "downloaded"))
 					{
 						TextWriter writer = new StreamWriter(version_config);
 						writer.WriteLine(version);
@@ -682,7 +682,7 @@ namespace Updater
 			}
 		}
 
-		private List<FileInfo> formatList(List<File> files, List<FileInfo> imageUrls)
+		private List<FileInfo> formatList(List<File> files, List<FileInfo> downloadFiles)
 		{
 			float max_size = 0;
 			var newList = files.Where(x => x.operation != "deleted").ToList();
@@ -704,7 +704,7 @@ namespace Updater
 				{
 					fileInfo.file_type = "not_zipped";
 				}
-				imageUrls.Add(fileInfo);
+				downloadFiles.Add(fileInfo);
 			}
 			Application.Current.Dispatcher.Invoke(new Action(() =>
 			{
@@ -713,10 +713,10 @@ namespace Updater
 				txtPercentMax.Visibility = Visibility.Visible;
 			}));
 
-			return imageUrls;
+			return downloadFiles;
 		}
 
-		private async Task DownloadMethod2(string imageUrl, string outputpath, float file_size, CancellationToken cancellationToken)
+		private async Task DownloadFile(string fileUrl, string outputpath, float file_size, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -727,20 +727,20 @@ namespace Updater
 					BytesDownloaded += value;
 					_reportProgressBytes.Report(value);
 				});
-				Debug.WriteLine(string.Format("downloading {0} - {1} KB  - {2}", outputpath, file_size / 1024, imageUrl));
+				Debug.WriteLine(string.Format("downloading {0} - {1} KB  - {2}", outputpath, file_size / 1024, fileUrl));
 
-				string connFile = outputpath + ".temp.gld";
+				string tempFile = outputpath + ".temp.gld";
 
 				var data = new Dictionary<string, string>
 				{
-					{ "path", imageUrl ?? "" }
+					{ "path", fileUrl ?? "" }
 
 				};
 				var message = JsonConvert.SerializeObject(data);
 
 				var connRequest = new HttpRequestMessage
 				{
-					RequestUri = new Uri("http://" + HostApi + "/download_app/" + token + "/" + imageUrl),
+					RequestUri = new Uri("http://" + HostApi + "/download_app/" + token + "/" + fileUrl),
 					Method = HttpMethod.Get,
 				};
 				using (var connResponse = await _httpClient.SendAsync(connRequest, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
@@ -749,26 +749,26 @@ namespace Updater
 
 					const int bufferSize = 81920;
 					var buffer = new byte[bufferSize];
-					Stopwatch T_Stopwatch = new Stopwatch();
-					long T_BytesReceived = 0;
+					Stopwatch stopwatch = new Stopwatch();
+					long bytesReceived = 0;
 
-					using (var writeStream = new FileStream(connFile, FileMode.Create, FileAccess.Write))
+					using (var writeStream = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
 					using (var httpStream = await connResponse.Content.ReadAsStreamAsync())
 					{
 						int bytesRead;
 						while ((bytesRead = await httpStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							T_Stopwatch.Start();
+							stopwatch.Start();
 
 							await writeStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
 
 							progressReporter.Report(bytesRead);
-							T_BytesReceived += bytesRead;
+							bytesReceived += bytesRead;
 
 							// Apply the speed throttling logic here
-							ApplySpeedThrottling(T_Stopwatch, bytesRead, cancellationToken);
-							T_Stopwatch.Reset();
+							ApplySpeedThrottling(stopwatch, bytesRead, cancellationToken);
+							stopwatch.Reset();
 						}
 					}
 				}
