@@ -24,8 +24,7 @@ using System.Reflection;
 using System.Net.NetworkInformation;
 using static DevExpress.Data.Filtering.CriteriaOperator;
 using System.Collections;
-using global::Updater.DbModels;
-using global::Updater;
+using Updater.DbModels;
 using System.ServiceProcess;
 
 namespace Updater
@@ -40,7 +39,7 @@ namespace Updater
 		static string Host_IP = "203.0.113.10";
 		static string port = "9393";
 		string current_version = "";
-		string HostApi = Host_IP + ":9393";
+		string HostApi = Host_IP + ":" + port;
 		int Port = 32;
 
 		
@@ -135,7 +134,7 @@ namespace Updater
 					Utils.WriteLog(Ex.Message);
 				}
 			}
-			HostApi = Host_IP + ":9393";
+			HostApi = Host_IP + ":" + port;
 
 			var updateModel = await CheckForUpdate();
 			Utils.WriteLog(updateModel.app.version.ToString());
@@ -546,8 +545,7 @@ namespace Updater
 
 							try
 							{
-								List<string> files_inside = new List<string>();
-								files_inside = Utils.GetFilesIn7z(curFile.local_file_url);
+								List<string> files_inside = Utils.GetFilesIn7z(curFile.local_file_url);
 								string parent_directory = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, curFile.local_file_url));
 								parent_directory = System.IO.Path.GetFullPath(System.IO.Path.Combine(parent_directory, @"..\"));
 
@@ -846,9 +844,7 @@ namespace Updater
 
 			while ((read = reader.Read(bytes, 0, bytes.Length)) > 0)
 			{
-				byte[] newByteArr = new byte[read];
-				System.Array.Copy(bytes, 0, newByteArr, 0, read);
-				writer.Write(newByteArr, 0, read);
+				writer.Write(bytes, 0, read);
 
 			}
 
@@ -865,7 +861,7 @@ namespace Updater
 				}
 				catch (Exception Ex)
 				{
-					Console.WriteLine(Ex.Message.ToString());
+					Console.WriteLine(Ex.Message);
 				}
 
 			}
