@@ -25,42 +25,42 @@ namespace Updater.DbModels
         {
             get { return _file_id; }
             // SetPropertyValue records the change so the session knows to save it.
-            set { SetPropertyValue(nameof(_file_id), ref _file_id, value); }
+            set { SetPropertyValue(nameof(file_id), ref _file_id, value); }
         }
 
         [Nullable(true)]
         public string file_url_link
         {
             get => _file_url_link;
-            set => SetPropertyValue(nameof(_file_url_link), ref _file_url_link, value);
+            set => SetPropertyValue(nameof(file_url_link), ref _file_url_link, value);
         }
 
         [Nullable(true)]
         public string file_name
         {
             get => _file_name;
-            set => SetPropertyValue(nameof(_file_name), ref _file_name, value);
+            set => SetPropertyValue(nameof(file_name), ref _file_name, value);
         }
 
         [Nullable(true)]
         public string file_end_path
         {
             get => _file_end_path;
-            set => SetPropertyValue(nameof(_file_end_path), ref _file_end_path, value);
+            set => SetPropertyValue(nameof(file_end_path), ref _file_end_path, value);
         }
 
         [Nullable(true)]
         public string file_url_path
         {
             get => _file_url_path;
-            set => SetPropertyValue(nameof(_file_url_path), ref _file_url_path, value);
+            set => SetPropertyValue(nameof(file_url_path), ref _file_url_path, value);
         }
 
         [Nullable(true)]
         public string file_local_path
         {
             get => _file_local_path;
-            set => SetPropertyValue(nameof(_file_local_path), ref _file_local_path, value);
+            set => SetPropertyValue(nameof(file_local_path), ref _file_local_path, value);
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace Updater.DbModels
         public float? file_size
         {
             get => _file_size;
-            set => SetPropertyValue(nameof(_file_size), ref _file_size, value);
+            set => SetPropertyValue(nameof(file_size), ref _file_size, value);
         }
 
         /// <summary>

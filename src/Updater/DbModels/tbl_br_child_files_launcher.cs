@@ -20,7 +20,7 @@ namespace Updater.DbModels
         public int file_id
         {
             get { return _file_id; }
-            set { SetPropertyValue(nameof(_file_id), ref _file_id, value); }
+            set { SetPropertyValue(nameof(file_id), ref _file_id, value); }
         }
 
         /// <summary>
@@ -31,21 +31,21 @@ namespace Updater.DbModels
         public string parent_file_guid
         {
             get => _parent_file_guid;
-            set => SetPropertyValue(nameof(_parent_file_guid), ref _parent_file_guid, value);
+            set => SetPropertyValue(nameof(parent_file_guid), ref _parent_file_guid, value);
         }
 
         [Nullable(true)]
         public string file_path
         {
             get => _file_path;
-            set => SetPropertyValue(nameof(_file_path), ref _file_path, value);
+            set => SetPropertyValue(nameof(file_path), ref _file_path, value);
         }
 
         [Nullable(true)]
         public string file_name
         {
             get => _file_name;
-            set => SetPropertyValue(nameof(_file_name), ref _file_name, value);
+            set => SetPropertyValue(nameof(file_name), ref _file_name, value);
         }
 
         public tbl_br_child_files_launcher() { }

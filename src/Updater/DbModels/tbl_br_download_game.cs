@@ -22,21 +22,21 @@ namespace Updater.DbModels
         public int game_id
         {
             get { return _game_id; }
-            set { SetPropertyValue(nameof(_game_id), ref _game_id, value); }
+            set { SetPropertyValue(nameof(game_id), ref _game_id, value); }
         }
 
         [Nullable(true)]
         public string game_name
         {
             get => _game_name;
-            set => SetPropertyValue(nameof(_game_name), ref _game_name, value);
+            set => SetPropertyValue(nameof(game_name), ref _game_name, value);
         }
 
         [Nullable(true)]
         public string game_path
         {
             get => _game_path;
-            set => SetPropertyValue(nameof(_game_path), ref _game_path, value);
+            set => SetPropertyValue(nameof(game_path), ref _game_path, value);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Updater.DbModels
         public bool downloaded
         {
             get => _downloaded;
-            set => SetPropertyValue(nameof(_downloaded), ref _downloaded, value);
+            set => SetPropertyValue(nameof(downloaded), ref _downloaded, value);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Updater.DbModels
         public string file_db_path
         {
             get => _file_db_path;
-            set => SetPropertyValue(nameof(_file_db_path), ref _file_db_path, value);
+            set => SetPropertyValue(nameof(file_db_path), ref _file_db_path, value);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Updater.DbModels
         public int version
         {
             get => _version;
-            set => SetPropertyValue(nameof(_version), ref _version, value);
+            set => SetPropertyValue(nameof(version), ref _version, value);
         }
 
         public tbl_br_download_game() { }

@@ -30,42 +30,42 @@ namespace Updater.DbModels
         public int file_id
         {
             get { return _file_id; }
-            set { SetPropertyValue(nameof(_file_id), ref _file_id, value); }
+            set { SetPropertyValue(nameof(file_id), ref _file_id, value); }
         }
 
         [Nullable(true)]
         public string file_guid
         {
             get => _file_guid;
-            set => SetPropertyValue(nameof(_file_guid), ref _file_guid, value);
+            set => SetPropertyValue(nameof(file_guid), ref _file_guid, value);
         }
 
         [Nullable(true)]
         public string file_url_link
         {
             get => _file_url_link;
-            set => SetPropertyValue(nameof(_file_url_link), ref _file_url_link, value);
+            set => SetPropertyValue(nameof(file_url_link), ref _file_url_link, value);
         }
 
         [Nullable(true)]
         public string file_name
         {
             get => _file_name;
-            set => SetPropertyValue(nameof(_file_name), ref _file_name, value);
+            set => SetPropertyValue(nameof(file_name), ref _file_name, value);
         }
 
         [Nullable(true)]
         public string file_end_path
         {
             get => _file_end_path;
-            set => SetPropertyValue(nameof(_file_end_path), ref _file_end_path, value);
+            set => SetPropertyValue(nameof(file_end_path), ref _file_end_path, value);
         }
 
         [Nullable(true)]
         public string file_url_path
         {
             get => _file_url_path;
-            set => SetPropertyValue(nameof(_file_url_path), ref _file_url_path, value);
+            set => SetPropertyValue(nameof(file_url_path), ref _file_url_path, value);
         }
 
         /// <summary>
@@ -76,14 +76,14 @@ namespace Updater.DbModels
         public string file_status
         {
             get => _file_status;
-            set => SetPropertyValue(nameof(_file_status), ref _file_status, value);
+            set => SetPropertyValue(nameof(file_status), ref _file_status, value);
         }
 
         [Nullable(true)]
         public string file_local_path
         {
             get => _file_local_path;
-            set => SetPropertyValue(nameof(_file_local_path), ref _file_local_path, value);
+            set => SetPropertyValue(nameof(file_local_path), ref _file_local_path, value);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Updater.DbModels
         public float? file_size
         {
             get => _file_size;
-            set => SetPropertyValue(nameof(_file_size), ref _file_size, value);
+            set => SetPropertyValue(nameof(file_size), ref _file_size, value);
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace Updater.DbModels
         public float? file_m_stamp
         {
             get => _file_m_stamp;
-            set => SetPropertyValue(nameof(_file_m_stamp), ref _file_m_stamp, value);
+            set => SetPropertyValue(nameof(file_m_stamp), ref _file_m_stamp, value);
         }
 
         public tbl_br_launcher_file() { }
